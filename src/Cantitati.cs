@@ -14,7 +14,12 @@ namespace BriveTro.Tekla
     /// </summary>
     internal static class Cantitati
     {
-        private static readonly ModelObject.ModelObjectEnum[] TipuriArmatura;
+        private static readonly ModelObject.ModelObjectEnum[] TipuriArmatura =
+        {
+            ModelObject.ModelObjectEnum.SINGLEREBAR, ModelObject.ModelObjectEnum.REBARGROUP,
+            ModelObject.ModelObjectEnum.CURVED_REBARGROUP, ModelObject.ModelObjectEnum.CIRCLE_REBARGROUP,
+            ModelObject.ModelObjectEnum.REBARMESH,
+        };
 
         #region Otel
 

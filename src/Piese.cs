@@ -60,7 +60,7 @@ namespace BriveTro.Tekla
         /// <summary>
         /// Piesele cerute: cele cu GUID-ul spus, sau selectia din Tekla, sau tot modelul.
         /// </summary>
-        public static List<ModelObject> Obiecte(Model m, ICollection<ModelObject.ModelObjectEnum> tipuri, bool doarSelectia, IList<string> guiduri)
+        public static List<ModelObject> Obiecte(Model m, ICollection<ModelObject.ModelObjectEnum> tipuri, bool doarSelectia, IList<string> guiduri = null)
         {
             var l = new List<ModelObject>();
             // A non-null GUID list takes precedence over the selection and the whole model. An
