@@ -6,7 +6,7 @@ using Tekla.Structures;
 namespace BriveTro.Tekla
 {
     // Pune macro-ul Brivetro in dosarul de macro-uri al lui Tekla, ca aplicatia sa poata fi pornita din Tekla.
-    // Cu ARCHA_SERVER pus, nu atingem nimic.
+    // Cu DALTELOR_SERVER pus (un server de proba), nu atingem nimic.
     internal static class Inregistrare
     {
         static bool _facut;
@@ -16,7 +16,7 @@ namespace BriveTro.Tekla
             // The flag is set before the work, so a failed attempt is not retried in this process.
             if (_facut) return;
             _facut = true;
-            if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ARCHA_SERVER"))) return;
+            if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("DALTELOR_SERVER"))) return;
             try
             {
                 // Primul dosar din XS_MACRO_DIRECTORY unde putem scrie (cel al utilizatorului, de obicei).
