@@ -18,7 +18,7 @@ namespace BriveTro.Tekla
 	// nedefinit, piese cu zero) si biblioteca de profile/materiale.
 	internal static class Lot3
 	{
-		private static string DirTemp(string sub)
+		internal static string DirTemp(string sub)
 		{
 			// CreateDirectory does nothing when the folder already exists.
 			string d = Path.Combine(Path.GetTempPath(), "BriveTro-tekla-" + sub);
@@ -464,7 +464,7 @@ namespace BriveTro.Tekla
 			return b.Text("nota", "Profilele parametrice (de pildă PL20*300, D200, 300*500 la beton) nu sunt în listă: Tekla le face din nume.").GataObiect().ToString();
 		}
 
-		private static string Curat(string s)
+		internal static string Curat(string s)
 		{
 			// Every character not allowed in a file name becomes '_'.
 			foreach (char c in Path.GetInvalidFileNameChars()) s = s.Replace(c, '_');
