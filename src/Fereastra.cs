@@ -92,9 +92,14 @@ namespace BriveTro.Tekla
             var bulina = new Button { Content = "Bulina", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(12, 0, 0, 0),
                                       ToolTip = "Arată / ascunde bulina Brivetro de pe fereastra Tekla" };
             bulina.Click += (o, e) => Bulina.Comuta();
+            var opresteplanul = new Button { Content = "Oprește planul", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(6, 0, 0, 0),
+                                             ToolTip = "Oprește planul aprobat: AI-ul te întreabă din nou înainte de orice schimbare" };
+            opresteplanul.Click += (o, e) => System.Windows.MessageBox.Show(this,
+                Plan.Opreste() ? "Planul aprobat s-a oprit: de acum AI-ul te întreabă din nou." : "Nu era niciun plan activ.", Titlu);
             butoane.Children.Add(conecteaza);
             butoane.Children.Add(deasupra);
             butoane.Children.Add(bulina);
+            butoane.Children.Add(opresteplanul);
             note.Children.Add(butoane);
             bara.Child = note;
             DockPanel.SetDock(bara, Dock.Top);
@@ -110,6 +115,7 @@ namespace BriveTro.Tekla
             // Dispatcher.
             TeklaConexiune.StareSchimbata += s => Dispatcher.BeginInvoke(new Action(ArataStarea));
             Legatura.StareSchimbata += s => Dispatcher.BeginInvoke(new Action(ArataStarea));
+            TeklaConexiune.TeklaInchis += () => Dispatcher.BeginInvoke(new Action(InchideDeTot));
             // CreeazaChatAsync is not awaited. It catches its own exceptions and shows the browser
             // fallback.
             Loaded += (o, e) => { CreeazaChatAsync(); Bulina.Porneste(this); };
@@ -282,7 +288,8 @@ namespace BriveTro.Tekla
                     // Fara dosar ales, dosarul se trimite ca null.
                     var dosar = Legatura.Dosar;
                     var context = new JsonScriitor().Obiect()
-                        .Text("program", "tekla").Text("sesiune", Legatura.Sesiune).Text("proiect", Legatura.Proiect).Text("selectie", "");
+                        .Text("program", "tekla").Text("sesiune", Legatura.Sesiune).Text("proiect", Legatura.Proiect).Text("selectie", "")
+                        .Text("plan_activ", Plan.Descriere());   // planul aprobat, ca AI-ul sa stie unde a ramas
                     // Without a dosar, the value is a JSON null rather than an empty string.
                     if (dosar.Length > 0) context.Text("dosar", dosar); else context.Cheie("dosar").Brut("null");
                     return context.GataObiect().ToString();
