@@ -97,7 +97,7 @@ namespace BriveTro.Tekla
                 case '"': return Sir(s, ref i);
                 case 't': return Cuvant(s, ref i, "true", true);
                 case 'f': return Cuvant(s, ref i, "false", false);
-                case 'n': return Cuvant(s, ref i, "null", null);
+                case 'n': return Cuvant(s, ref i, "null", null!);
                 default:
                 {
                     int start = i;

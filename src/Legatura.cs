@@ -89,14 +89,6 @@ namespace BriveTro.Tekla
         {
             while (!oprit.IsCancellationRequested)
             {
-                var cheie = CheiaOmului();
-                if (cheie.Length == 0)
-                {
-                    // asteptam butonul Conectare: el opreste si reporneste legatura
-                    Schimba("fără cheie: apasă Conectare…");
-                    break;
-                }
-
                 // versiunea Tekla si modelul, luate din firul Executor (singurul care vorbeste cu Tekla)
                 string model = "";
                 try
@@ -106,6 +98,14 @@ namespace BriveTro.Tekla
                     model = JsonCititor.Text(diag, "model");
                 }
                 catch (Exception e) { Jurnal.Scrie("legatura: fara date din Tekla: " + e.Message); }
+
+                var cheie = CheiaOmului();
+                if (cheie.Length == 0)
+                {
+                    // asteptam butonul Conectare: el opreste si reporneste legatura
+                    Schimba("fără cheie: apasă Conectare…");
+                    break;
+                }
 
                 Schimba("mă conectez la " + Adresa + "…");
                 var salut = Cere(cheie, "POST", "/archicad/salut", new JsonScriitor().Obiect()
