@@ -34,19 +34,24 @@ namespace BriveTro.Tekla
             return j.GataLista();
         }
 
+        /// <summary>Cele gasite devin selectia din Tekla.</summary>
+        static (List<ModelObject> gasite, List<string> lipsa) Alege(Model m, Dictionary<string, object> p)
+        {
+            var c = Cauta(m, p);
+            if (!new MUI.ModelObjectSelector().Select(new ArrayList(c.gasite)))
+                throw new InvalidOperationException("Tekla n-a selectat piesele");
+            return c;
+        }
+
         public static string Selecteaza(Model m, Dictionary<string, object> p)
         {
-            var (gasite, lipsa) = Cauta(m, p);
-            if (!new MUI.ModelObjectSelector().Select(new ArrayList(gasite)))
-                throw new InvalidOperationException("Tekla n-a selectat piesele");
+            var (gasite, lipsa) = Alege(m, p);
             return Raspuns(gasite.Count, lipsa).GataObiect().ToString();
         }
 
         public static string Arata(Model m, Dictionary<string, object> p)
         {
-            var (gasite, lipsa) = Cauta(m, p);
-            if (!new MUI.ModelObjectSelector().Select(new ArrayList(gasite)))
-                throw new InvalidOperationException("Tekla n-a selectat piesele");
+            var (gasite, lipsa) = Alege(m, p);
             // vederea se potriveste pe cutia tuturor pieselor gasite
             bool zoom = TeklaConexiune.PeGlobal(m, () =>
             {
