@@ -39,21 +39,7 @@ namespace Tekla.Structures.Catalogs
         public double ProfileDensity { get; internal set; }
     }
 
-    public class ProfileItemEnumerator
-    {
-        readonly List<LibraryProfileItem> _l;
-        int _i = -1;
-        internal ProfileItemEnumerator(List<LibraryProfileItem> l) { _l = l; }
-        public bool MoveNext() => ++_i < _l.Count;
-        public LibraryProfileItem Current => _i >= 0 && _i < _l.Count ? _l[_i] : null;
-    }
+    public class ProfileItemEnumerator : ListEnumerator<LibraryProfileItem> { internal ProfileItemEnumerator(List<LibraryProfileItem> l) : base(l) { } }
 
-    public class MaterialItemEnumerator
-    {
-        readonly List<MaterialItem> _l;
-        int _i = -1;
-        internal MaterialItemEnumerator(List<MaterialItem> l) { _l = l; }
-        public bool MoveNext() => ++_i < _l.Count;
-        public MaterialItem Current => _i >= 0 && _i < _l.Count ? _l[_i] : null;
-    }
+    public class MaterialItemEnumerator : ListEnumerator<MaterialItem> { internal MaterialItemEnumerator(List<MaterialItem> l) : base(l) { } }
 }

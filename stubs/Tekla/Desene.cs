@@ -36,14 +36,7 @@ namespace Tekla.Structures.Drawing
     public class SinglePartDrawing : Drawing { internal SinglePartDrawing() { } }
     public class CastUnitDrawing : Drawing { internal CastUnitDrawing() { } }
 
-    public class DrawingEnumerator
-    {
-        readonly List<Drawing> _l;
-        int _i = -1;
-        internal DrawingEnumerator(List<Drawing> l) { _l = l; }
-        public bool MoveNext() => ++_i < _l.Count;
-        public Drawing Current => _i >= 0 && _i < _l.Count ? _l[_i] : null;
-    }
+    public class DrawingEnumerator : ListEnumerator<Drawing> { internal DrawingEnumerator(List<Drawing> l) : base(l) { } }
 
     public class DrawingHandler
     {

@@ -61,14 +61,7 @@ namespace Tekla.Structures.Model.UI
         }
     }
 
-    public class ModelViewEnumerator
-    {
-        readonly List<View> _l;
-        int _i = -1;
-        internal ModelViewEnumerator(List<View> l) { _l = l; }
-        public bool MoveNext() => ++_i < _l.Count;
-        public View Current => _i >= 0 && _i < _l.Count ? _l[_i] : null;
-    }
+    public class ModelViewEnumerator : ListEnumerator<View> { internal ModelViewEnumerator(List<View> l) : base(l) { } }
 
     /// <summary>The views stored in the model (VIEW lines): visible ones, one of them active.</summary>
     public static class ViewHandler
