@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using MUI = Tekla.Structures.Model.UI;
 
@@ -16,19 +17,22 @@ namespace BriveTro.Tekla
         public static string Citeste(Model m, Dictionary<string, object> p)
         {
             var info = m.GetInfo();
-            // planul omului, asa cum e acum (inainte de orice PeGlobal)
-            var plan = m.GetWorkPlaneHandler().GetCurrentTransformationPlane();
+            // planul omului, asa cum e acum (inainte de orice PeGlobal): originea si axele lui in coordonatele globale
+            var spreGlobal = m.GetWorkPlaneHandler().GetCurrentTransformationPlane().TransformationMatrixToGlobal;
+            var origine = spreGlobal.Transform(new Point(0, 0, 0));
+            Vector axaX = Axa(spreGlobal, origine, 1, 0), axaY = Axa(spreGlobal, origine, 0, 1);
             var j = new JsonScriitor().Obiect()
                 .Text("model", (info?.ModelName ?? "").Replace(".db1", "")).Text("dosar_model", info?.ModelPath ?? "")
                 .Text("unitati", "modelul in mm; raspunsurile Brivetro in m, m², m³, kg")
                 .Intreg("faza_curenta", info?.CurrentPhase ?? 0);
 
             j.Cheie("plan_de_lucru").Obiect();
-            Comenzi.Punct(j, "origine_m", plan.Origin);
-            Comenzi.Punct(j, "axa_x", plan.AxisX);
-            Comenzi.Punct(j, "axa_y", plan.AxisY);
-            j.Bool("global", plan.Origin.X == 0 && plan.Origin.Y == 0 && plan.Origin.Z == 0
-                && plan.AxisX.Y == 0 && plan.AxisX.Z == 0 && plan.AxisY.X == 0 && plan.AxisY.Z == 0).GataObiect();
+            Comenzi.Punct(j, "origine_m", origine);
+            // axele sint directii: se scriu asa cum sint, fara mm → m
+            j.Cheie("axa_x").Lista().Numar(axaX.X, 6).Numar(axaX.Y, 6).Numar(axaX.Z, 6).GataLista();
+            j.Cheie("axa_y").Lista().Numar(axaY.X, 6).Numar(axaY.Y, 6).Numar(axaY.Z, 6).GataLista();
+            j.Bool("global", origine.X == 0 && origine.Y == 0 && origine.Z == 0
+                && axaX.Y == 0 && axaX.Z == 0 && axaY.X == 0 && axaY.Z == 0).GataObiect();
 
             j.Cheie("faze").Lista();
             foreach (Phase f in m.GetPhases())
@@ -51,6 +55,13 @@ namespace BriveTro.Tekla
                 j.Text(n, v ?? "");
             }
             return j.GataObiect().GataObiect().ToString();
+        }
+
+        /// <summary>Directia axei planului (punctul de la 1 mm pe ea, fara origine), in coordonatele globale.</summary>
+        static Vector Axa(Matrix spreGlobal, Point origine, double x, double y)
+        {
+            var p = spreGlobal.Transform(new Point(x, y, 0));
+            return new Vector(p.X - origine.X, p.Y - origine.Y, p.Z - origine.Z);
         }
 
         static readonly string[] RaportImplicit = { "PROFILE", "MATERIAL", "PART_POS", "ASSEMBLY_POS", "PHASE", "LENGTH", "WEIGHT" };

@@ -116,6 +116,7 @@ namespace BriveTro.Tekla.Tests
             Assert.Equal(new object[] { "3d", "Plan +4000" }, s.L("vederi").Select(v => ((D)v)["nume"]));
             Assert.Equal("2024.0", s.O("optiuni")["XS_VERSION"]);
             Assert.Equal(true, s.O("plan_de_lucru")["global"]);
+            Assert.Equal(new object[] { 1.0, 0.0, 0.0 }, s.O("plan_de_lucru").L("axa_x"));
 
             var a = (D)Mediu.Ruleaza("atribute", "{\"guiduri\":[\"" + B1 + "\"]}").L("obiecte").Single();
             Assert.Equal(30.0, a.O("utilizator")["FIRE_RESISTANCE"]);

@@ -83,17 +83,23 @@ namespace BriveTro.Tekla.Tests
         }
 
         [Fact]
-        public void PeGlobal_pune_la_loc_planul_omului_si_dupa_o_eroare()
+        public void PeGlobal_pune_la_loc_planul_omului_si_dupa_o_eroare_iar_setari_il_arata()
         {
             var m = TeklaConexiune.Model;
             var wp = m.GetWorkPlaneHandler();
             wp.SetCurrentTransformationPlane(new TransformationPlane(new Point(1000, 0, 0), new Vector(0, 1, 0), new Vector(-1, 0, 0)));
+            double OrigineX() => wp.GetCurrentTransformationPlane().TransformationMatrixToGlobal.Transform(new Point(0, 0, 0)).X;
             Assert.Throws<InvalidOperationException>(() => TeklaConexiune.PeGlobal<int>(m, () =>
             {
-                Assert.Equal(0, wp.GetCurrentTransformationPlane().Origin.X);
+                Assert.Equal(0, OrigineX());
                 throw new InvalidOperationException("cade");
             }));
-            Assert.Equal(1000, wp.GetCurrentTransformationPlane().Origin.X);
+            Assert.Equal(1000, OrigineX());
+            // setari arata planul omului: originea in m, axele ca directii
+            var plan = Mediu.Ruleaza("setari").O("plan_de_lucru");
+            Assert.Equal(new object[] { 1.0, 0.0, 0.0 }, plan.L("origine_m"));
+            Assert.Equal(new object[] { 0.0, 1.0, 0.0 }, plan.L("axa_x"));
+            Assert.Equal(false, plan["global"]);
             wp.SetCurrentTransformationPlane(new TransformationPlane());
         }
     }

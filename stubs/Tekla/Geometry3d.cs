@@ -21,6 +21,20 @@ namespace Tekla.Structures.Geometry3d
         public static double PointToPoint(Point a, Point b) => new Vector(b.X - a.X, b.Y - a.Y, b.Z - a.Z).GetLength();
     }
 
+    /// <summary>A transformation between two coordinate systems: an origin and three axes.</summary>
+    public class Matrix
+    {
+        readonly Point _o;
+        readonly Vector _x, _y, _z;
+        internal Matrix(Point origin, Vector axisX, Vector axisY, Vector axisZ) { _o = origin; _x = axisX; _y = axisY; _z = axisZ; }
+
+        /// <summary>The point given in the first system, in the second one.</summary>
+        public Point Transform(Point p) => new Point(
+            _o.X + p.X * _x.X + p.Y * _y.X + p.Z * _z.X,
+            _o.Y + p.X * _x.Y + p.Y * _y.Y + p.Z * _z.Y,
+            _o.Z + p.X * _x.Z + p.Y * _y.Z + p.Z * _z.Z);
+    }
+
     /// <summary>An axis-aligned box.</summary>
     public class AABB
     {

@@ -184,14 +184,27 @@ namespace Tekla.Structures.Model
             plane != null && Store.With(db => { db.Plane = plane; return true; }, false);
     }
 
-    /// <summary>A work plane. Kept and given back only: the stand-in does not transform coordinates.</summary>
+    /// <summary>
+    /// A work plane: its origin and axes in global coordinates. Kept and given back only: the stand-in
+    /// does not transform the coordinates of the model's objects.
+    /// </summary>
     public class TransformationPlane
     {
+        readonly Point _origin;
+        readonly Vector _axisX, _axisY;
         public TransformationPlane() : this(new Point(0, 0, 0), new Vector(1, 0, 0), new Vector(0, 1, 0)) { }
-        public TransformationPlane(Point origin, Vector axisX, Vector axisY) { Origin = origin; AxisX = axisX; AxisY = axisY; }
-        public Point Origin { get; }
-        public Vector AxisX { get; }
-        public Vector AxisY { get; }
+        public TransformationPlane(Point origin, Vector axisX, Vector axisY) { _origin = origin; _axisX = axisX; _axisY = axisY; }
+
+        /// <summary>From the plane's coordinates to the global ones (unit axes, z = x × y).</summary>
+        public Matrix TransformationMatrixToGlobal
+        {
+            get
+            {
+                Vector Unit(Vector v) { var l = v.GetLength(); return new Vector(v.X / l, v.Y / l, v.Z / l); }
+                Vector x = Unit(_axisX), y = Unit(_axisY);
+                return new Matrix(_origin, x, y, Unit(new Vector(x.Y * y.Z - x.Z * y.Y, x.Z * y.X - x.X * y.Z, x.X * y.Y - x.Y * y.X)));
+            }
+        }
     }
 
     public class ClashCheckData
