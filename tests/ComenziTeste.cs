@@ -129,7 +129,7 @@ namespace BriveTro.Tekla.Tests
         }
 
         [Fact]
-        public void Fisiere_si_deschide()
+        public void Fisiere_si_deschide_cu_modelul_nesalvat()
         {
             var dosar = (string)Mediu.Ruleaza("_diag")["dosar_model"];
             Mediu.Copiaza(dosar, Path.Combine(Path.GetDirectoryName(dosar)!, "Al_doilea"));
@@ -138,8 +138,16 @@ namespace BriveTro.Tekla.Tests
             Assert.Equal(true, modele.Single(x => (string)x["nume"] == "Exemplu")["deschis"]);
             var id = (double)modele.Single(x => (string)x["nume"] == "Al_doilea")["id"];
 
+            // o schimbare aprobata ramine nesalvata: alt model se deschide doar cu salveaza=true
+            var cod = Mediu.Ruleaza("modifica", "{\"operatii\":[{\"tip\":\"grinda\",\"start_m\":[0,6,4],\"sfarsit_m\":[6,6,4],\"profil\":\"IPE300\",\"material\":\"S355JR\"}]}")["propunere"];
+            var noua = (string)Mediu.Ruleaza("modifica", "{\"propunere\":\"" + cod + "\",\"acord\":\"chat\"}").L("noi")[0];
             var d = Mediu.Ruleaza("deschide", "{\"id\":" + id + "}");
-            Assert.Equal(true, d["deschis"]);
+            Assert.Equal(false, d["deschis"]);
+            Assert.Equal(true, d["nesalvat"]);
+            Assert.EndsWith("Exemplu", (string)Mediu.Ruleaza("_diag")["dosar_model"]);
+
+            Assert.Equal(true, Mediu.Ruleaza("deschide", "{\"id\":" + id + ",\"salveaza\":true}")["deschis"]);
+            Assert.Contains(noua, File.ReadAllText(Path.Combine(dosar, "Exemplu.db1")), StringComparison.OrdinalIgnoreCase);
             Assert.EndsWith("Al_doilea", (string)Mediu.Ruleaza("_diag")["dosar_model"]);
         }
 

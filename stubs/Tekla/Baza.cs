@@ -113,7 +113,7 @@ namespace Tekla.Structures.Model
         public IEnumerable<Rec> RebarsOf(int part) => Recs.Where(r => r.IsRebar && r.I("father") == part);
         public int CurrentPhase => Kind("PHASE").FirstOrDefault(p => p.I("current") != 0)?.I("number") ?? 0;
 
-        /// <summary>Marks a change not yet committed (a change of geometry also outdates the numbering); true.</summary>
+        /// <summary>Marks a change not yet saved (a change of geometry also outdates the numbering); true.</summary>
         public bool Changed(bool numbering)
         {
             Dirty = true;
@@ -172,7 +172,7 @@ namespace Tekla.Structures.Model
             return db;
         }
 
-        public static void Commit(Db db)
+        public static void Save(Db db)
         {
             var text = new StringBuilder("# BriveTro Tekla stand-in model (format: see stubs/Tekla/Baza.cs)\n");
             foreach (var r in db.Recs) text.Append(r.Line()).Append('\n');

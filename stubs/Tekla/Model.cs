@@ -65,8 +65,8 @@ namespace Tekla.Structures.Model
             ids.Select(i => i != null && db.Get(i.ID) is Rec r ? Calc.Report(db, r, name ?? "") : null).ToList(),
             ids.Select(i => (object)null).ToList());
 
-        /// <summary>Writes the model file.</summary>
-        public bool CommitChanges(string comment) => Store.With(db => { Store.Commit(db); return true; }, false);
+        /// <summary>The changes are already in the open model (in memory); it stays unsaved until ModelHandler.Save.</summary>
+        public bool CommitChanges(string comment) => Store.Db != null;
     }
 
     public class ModelInfo
@@ -162,10 +162,11 @@ namespace Tekla.Structures.Model
 
     public class ModelHandler
     {
-        /// <summary>False while there are changes not yet committed.</summary>
+        /// <summary>False while there are changes not yet saved.</summary>
         public bool IsModelSaved() => Store.With(db => !db.Dirty, true);
 
-        public bool Save(string comment, string user) => Store.With(db => { Store.Commit(db); return true; }, false);
+        /// <summary>Writes the model file.</summary>
+        public bool Save(string comment, string user) => Store.With(db => { Store.Save(db); return true; }, false);
 
         /// <summary>Opens the model in folder (false without a .db1 there) and raises ModelLoad.</summary>
         public bool Open(string folder, bool openAutoSaved)

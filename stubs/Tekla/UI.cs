@@ -71,7 +71,7 @@ namespace Tekla.Structures.Model.UI
 
         public static View GetActiveView() => Store.With(db => Active(db) is Rec v ? new View(v["name"]) : null, null);
 
-        /// <summary>Keeps the box as the active view's zoom (in memory until the next commit writes it).</summary>
+        /// <summary>Keeps the box as the active view's zoom (in memory until the model is saved).</summary>
         public static bool ZoomToBoundingBox(AABB box) => box?.MinPoint != null && box.MaxPoint != null && Store.With(db =>
         {
             var v = Active(db);
