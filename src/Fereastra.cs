@@ -237,6 +237,9 @@ namespace BriveTro.Tekla
         // Puntea (window.ARCHA) din pagina chatului apeleaza functiile astea.
         async void MesajPrimit(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
+            // Only the portal's own pages get a reply: a page reached by a link or a redirect gets
+            // neither the token nor the context.
+            if (!(e.Source ?? "").StartsWith(AdresaPortalului + "/", StringComparison.OrdinalIgnoreCase)) return;
             // A message that fails to parse is dropped without a reply.
             string id = "", fn = "", arg = "";
             try
