@@ -708,7 +708,9 @@ namespace BriveTro.Tekla
                 {
                     int f = JsonCititor.Intreg(d, "faza") ?? 0;
                     var ph = new TM.Phase(f);
-                    foreach (var x in Obiecte(m, o)) x.SetPhase(ph);
+                    foreach (var x in Obiecte(m, o))
+                        if (!x.SetPhase(ph))
+                            throw new InvalidOperationException("Tekla n-a mutat piesa " + m.GetGUIDByIdentifier(x.Identifier) + " in faza " + f);
                     break;
                 }
                 case "atribut":
