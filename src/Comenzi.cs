@@ -48,12 +48,12 @@ namespace BriveTro.Tekla
                 case "atribute": return Setari.Atribute(m, p);
                 case "fisiere": return Fisiere.Lista(m, p);
                 case "deschide": return Fisiere.Deschide(m, p);
-                case "vedere_3d": return Lot3.Vedere3d(m, p);
-                case "verifica": return Lot3.Verifica(m, p);
-                case "rapoarte": return Lot3.Rapoarte(m, p);
-                case "raport": return Lot3.Raport(m, p);
-                case "export_ifc": return Lot3.ExportIfc(m, p);
-                case "biblioteca": return Lot3.Biblioteca(p);
+                case "vedere_3d": return Unelte.Vedere3d(m, p);
+                case "verifica": return Unelte.Verifica(m, p);
+                case "rapoarte": return Unelte.Rapoarte(m, p);
+                case "raport": return Unelte.Raport(m, p);
+                case "export_ifc": return Unelte.ExportIfc(m, p);
+                case "biblioteca": return Unelte.Biblioteca(p);
                 case "_diag": return Diag(m, p);
                 // Each name in "nume" is looked up. When the lookup fails, the value gets a
                 // "(false) " prefix, so found and missing options stay distinguishable. With no

@@ -60,14 +60,14 @@ namespace BriveTro.Tekla
             if (marci.Count == 0) throw new ArgumentException("da `marci`: plansele de tiparit (din planse)");
             var dh = Desene();
             var toate = Toate(dh);
-            string dir = Lot3.DirTemp("planse");
+            string dir = Unelte.DirTemp("planse");
             var j = new JsonScriitor().Obiect().Cheie("fisiere").Lista();
             var erori = new List<string>();
             foreach (var marca in marci.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var d = toate.FirstOrDefault(x => string.Equals(x.Mark, marca, StringComparison.OrdinalIgnoreCase));
                 if (d == null) { erori.Add("plansa „" + marca + "” nu exista"); continue; }
-                string nume = Lot3.Curat(marca) + ".pdf";
+                string nume = Unelte.Curat(marca) + ".pdf";
                 string cale = Path.Combine(dir, nume);
                 if (File.Exists(cale)) File.Delete(cale);
                 bool ok = dh.PrintDrawing(d, new DPMPrinterAttributes { OutputFileName = cale, OutputType = DotPrintOutputType.PDF });

@@ -14,9 +14,9 @@ using TS = Tekla.Structures;
 
 namespace BriveTro.Tekla
 {
-	// Misiunile Lot 3: vederi 3D, exportul IFC, rapoarte, verificarile (coliziuni, material
+	// Vederi 3D, exportul IFC, rapoarte, verificarile (coliziuni, material
 	// nedefinit, piese cu zero) si biblioteca de profile/materiale.
-	internal static class Lot3
+	internal static class Unelte
 	{
 		internal static string DirTemp(string sub)
 		{
@@ -33,7 +33,7 @@ namespace BriveTro.Tekla
 				.Cheie("erori").Lista().GataLista().GataObiect().ToString();
 		}
 
-		// -------------------------------------------------------- 3. vedere 3D
+		// -------------------------------------------------------- vedere 3D
 
 		public static string Vedere3d(Model m, Dictionary<string, object> p)
 		{
@@ -71,7 +71,7 @@ namespace BriveTro.Tekla
 			return Fisier(cale, Curat("Vedere Tekla " + v.Name) + ".png");
 		}
 
-		// -------------------------------------------------------- 7. verificari
+		// -------------------------------------------------------- verificari
 
 		public static string Verifica(Model m, Dictionary<string, object> p)
 		{
@@ -289,7 +289,7 @@ namespace BriveTro.Tekla
 			return Piese.TipRo(pIesa) + " " + pIesa.Profile?.ProfileString + (pos.Length > 0 ? " (" + pos + ")" : "");
 		}
 
-		// -------------------------------------------------------- 8. rapoarte live
+		// -------------------------------------------------------- rapoarte live
 
 		// Directoarele pe unde Tekla isi cauta sabloanele (*.rpt), in ordinea in care le
 		// foloseste: cel al modelului deschis, al proiectului, al firmei, al sistemului.
@@ -372,7 +372,7 @@ namespace BriveTro.Tekla
 			return Fisier(cale, Path.GetFileName(cale));
 		}
 
-		// -------------------------------------------------------- 10. export IFC
+		// -------------------------------------------------------- export IFC
 
 		public static string ExportIfc(Model m, Dictionary<string, object> p)
 		{
@@ -417,7 +417,7 @@ namespace BriveTro.Tekla
 			return Fisier(cale, Path.GetFileName(cale));
 		}
 
-		// -------------------------------------------------------- 11. biblioteca
+		// -------------------------------------------------------- biblioteca
 
 		public static string Biblioteca(Dictionary<string, object> p)
 		{
