@@ -189,7 +189,7 @@ namespace BriveTro.Tekla
             try
             {
                 // 1) despachetare într-un dosar temporar (numai fișiere de la rădăcina pachetului)
-                var dll = new List<string>();
+                var fisiere = new List<string>();
                 using (var ms = new MemoryStream(pachet))
                 using (var zip = new ZipArchive(ms, ZipArchiveMode.Read))
                 foreach (var e in zip.Entries.Where(x => x.Name.Length > 0))
@@ -200,15 +200,15 @@ namespace BriveTro.Tekla
                     if (e.FullName.Contains("..") || Path.IsPathRooted(e.FullName) || e.FullName.Contains("/") || e.FullName.Contains("\\"))
                         return "pachetul are o cale nepermisa: " + e.FullName;
                     e.ExtractToFile(Path.Combine(tmp, e.Name), true);
-                    dll.Add(e.Name);
+                    fisiere.Add(e.Name);
                 }
-                if (!dll.Contains("BriveTro.Tekla.exe", StringComparer.OrdinalIgnoreCase)) return "pachetul n-are BriveTro.Tekla.exe";
+                if (!fisiere.Contains("BriveTro.Tekla.exe", StringComparer.OrdinalIgnoreCase)) return "pachetul n-are BriveTro.Tekla.exe";
 
                 // 2) punem deoparte fișierele vechi (cu .vechi)…
                 var rez = new List<string>();
                 try
                 {
-                    foreach (var n in dll)
+                    foreach (var n in fisiere)
                     {
                         string spre = Path.Combine(dos, n), vechi = spre + ".vechi";
                         // File.Move throws if the target exists, so a leftover .vechi from an
@@ -219,7 +219,7 @@ namespace BriveTro.Tekla
                         if (File.Exists(spre)) { File.Move(spre, vechi); rez.Add(n); }
                     }
                     // 3) fișierele noi în locul lor.
-                    foreach (var n in dll) File.Copy(Path.Combine(tmp, n), Path.Combine(dos, n), true);
+                    foreach (var n in fisiere) File.Copy(Path.Combine(tmp, n), Path.Combine(dos, n), true);
                     return "";
                 }
                 catch (Exception e)

@@ -217,7 +217,7 @@ namespace BriveTro.Tekla
                 // Keeps the first object for each ID, so every index of ids maps back to exactly
                 // one object.
                 var dupaId = obiecte.GroupBy(o => o.Identifier.ID).ToDictionary(g => g.Key, g => g.First());
-                var gradeL = m.GetReportPropertyStr(ids, "GRADE");
+                var marci = m.GetReportPropertyStr(ids, "GRADE");
                 var size = m.GetReportPropertyStr(ids, "SIZE");
                 var poz = m.GetReportPropertyStr(ids, "REBAR_POS");
                 var diam = m.GetReportPropertyDouble(ids, "DIAMETER");
@@ -225,12 +225,12 @@ namespace BriveTro.Tekla
                 var grTot = m.GetReportPropertyDouble(ids, "WEIGHT_TOTAL");
                 var grBuc = m.GetReportPropertyDouble(ids, "WEIGHT");
                 var nr = m.GetReportPropertyInt(ids, "NUMBER");
-                var faza2 = m.GetReportPropertyInt(ids, "PHASE");
+                var faze = m.GetReportPropertyInt(ids, "PHASE");
                 for (int i = 0; i < ids.Count; i++)
                 {
                     // A missing phase reads as 0, so with a phase filter set, objects without a
                     // phase only pass when the filter is 0.
-                    if (faza.HasValue && Piese.La(faza2, i, 0) != faza.Value)
+                    if (faza.HasValue && Piese.La(faze, i, 0) != faza.Value)
                         continue;
                     var o = dupaId[ids[i].ID];
                     string gazda = "";
@@ -241,7 +241,7 @@ namespace BriveTro.Tekla
                     bare.Add(new Bara
                     {
                         Plasa = o is RebarMesh,
-                        Marca = Piese.La(gradeL, i, "") ?? "",
+                        Marca = Piese.La(marci, i, "") ?? "",
                         Dimensiune = Piese.La(size, i, "") ?? "",
                         Pozitie = Piese.La(poz, i, "") ?? "",
                         Gazda = gazda ?? "",
@@ -261,12 +261,12 @@ namespace BriveTro.Tekla
                 .Numar("greutate_totala_kg", bare.Sum(x => x.GreutateKg), 1);
 
             // Bare individuale pe marca de otel + diametru.
-            var barelc = bare.Where(x => !x.Plasa).ToList();
-            j.Cheie("bare").Obiect().Numar("greutate_kg", barelc.Sum(x => x.GreutateKg), 1)
+            var individuale = bare.Where(x => !x.Plasa).ToList();
+            j.Cheie("bare").Obiect().Numar("greutate_kg", individuale.Sum(x => x.GreutateKg), 1)
              .Cheie("pe_diametru").Lista();
             // The key rounds the diameter to 0.1 mm, so 11.96 and 12.04 both fall under 12.0. The
             // reported diameter is the first bar's unrounded value.
-            foreach (var g in barelc.GroupBy(x => x.Marca + "\u0001" + Math.Round(x.DiametruMm, 1))
+            foreach (var g in individuale.GroupBy(x => x.Marca + "\u0001" + Math.Round(x.DiametruMm, 1))
                                     .OrderBy(g => g.First().Marca).ThenBy(g => g.First().DiametruMm))
             {
                 var prima = g.First();
@@ -285,7 +285,7 @@ namespace BriveTro.Tekla
                 j.Cheie("pe_pozitii").Lista();
                 // The cap of 1000 applies after sorting by position, so the rows past it are the
                 // last positions in that order.
-                foreach (var g in barelc.GroupBy(x => x.Pozitie + "\u0001" + x.Marca + "\u0001" + x.Dimensiune)
+                foreach (var g in individuale.GroupBy(x => x.Pozitie + "\u0001" + x.Marca + "\u0001" + x.Dimensiune)
                                         .OrderBy(g => g.First().Pozitie, StringComparer.OrdinalIgnoreCase).Take(1000))
                 {
                     var prima = g.First();

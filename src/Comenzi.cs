@@ -59,14 +59,14 @@ namespace BriveTro.Tekla
                 // "(false) " prefix, so found and missing options stay distinguishable. With no
                 // "nume", the result is an empty object.
                 case "_optiune":
-                    var wd = new JsonScriitor().Obiect();
+                    var j = new JsonScriitor().Obiect();
                     foreach (var n in Piese.ListaText(p, "nume") ?? new List<string>())
                     {
                         string v = "";
                         bool ok = global::Tekla.Structures.TeklaStructuresSettings.GetAdvancedOption(n, ref v);
-                        wd.Text(n, (ok ? "" : "(false) ") + v);
+                        j.Text(n, (ok ? "" : "(false) ") + v);
                     }
-                    return wd.GataObiect().ToString();
+                    return j.GataObiect().ToString();
                 default: throw new ArgumentException("comanda necunoscuta: " + fel);
             }
         }

@@ -86,28 +86,28 @@ namespace BriveTro.Tekla
             bool cuPiese = Comenzi.Bool(p, "cu_piese", true);
             string pozitie = Comenzi.Text(p, "pozitie");
             // Selectia poate contine asamblari (radacina lor) ori piese — fallback asemenea.
-            var bazate = Piese.Obiecte(m, new[] { TM.ModelObject.ModelObjectEnum.ASSEMBLY }, false, Piese.ListaText(p, "guiduri"));
+            var obiecte = Piese.Obiecte(m, new[] { TM.ModelObject.ModelObjectEnum.ASSEMBLY }, false, Piese.ListaText(p, "guiduri"));
             if (Comenzi.Bool(p, "doar_selectia", false))
             {
                 var vazut = new HashSet<int>();
                 // With doar_selectia, the GUID-based list is replaced entirely by the selection.
-                bazate = new List<TM.ModelObject>();
+                obiecte = new List<TM.ModelObject>();
                 foreach (var o in Piese.Obiecte(m, Piese.TipuriPiese, true))
                 {
                     // A part maps to its assembly, and a selected assembly is used as is; vazut
                     // keeps one entry per assembly ID when several of its parts are selected.
                     var a = (o as TM.Part)?.GetAssembly() ?? o as TM.Assembly;
-                    if (a != null && vazut.Add(a.Identifier.ID)) bazate.Add(a);
+                    if (a != null && vazut.Add(a.Identifier.ID)) obiecte.Add(a);
                 }
             }
-            var todate = bazate.OfType<TM.Assembly>().ToList();
-            var idurile = todate.Select(a => a.Identifier).ToList();
+            var asamblari = obiecte.OfType<TM.Assembly>().ToList();
+            var idurile = asamblari.Select(a => a.Identifier).ToList();
             // Proprietatile de raport ale asamblarilor, citite deodata pentru toate.
             var poz = idurile.Count > 0 ? m.GetReportPropertyStr(idurile, "ASSEMBLY_POS") : new List<string>();
             var greu = idurile.Count > 0 ? m.GetReportPropertyDouble(idurile, "WEIGHT") : new List<double>();
             var guid = idurile.Count > 0 ? m.GetReportPropertyStr(idurile, "GUID") : new List<string>();
             // Report values line up with idurile by index, so entry i belongs to assembly i.
-            var lista = todate.Select((a, i) => new { A = a, Poz = Piese.La(poz, i, ""), Kg = Piese.La(greu, i, 0.0), Guid = Piese.La(guid, i, "") })
+            var lista = asamblari.Select((a, i) => new { A = a, Poz = Piese.La(poz, i, ""), Kg = Piese.La(greu, i, 0.0), Guid = Piese.La(guid, i, "") })
                 .Where(x => pozitie.Length == 0 || x.Poz.IndexOf(pozitie, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             var scr = new JsonScriitor().Obiect()
                 .Intreg("total", lista.Count).Bool("trunchiat", lista.Count > max);

@@ -30,7 +30,7 @@ namespace BriveTro.Tekla
 
                 var dosar = Path.Combine(radacina, "modeling");
                 Directory.CreateDirectory(dosar);
-                var dll = typeof(Inregistrare).Assembly.Location;
+                var exe = typeof(Inregistrare).Assembly.Location;
                 // Macro-ul C# din modeling/ porneste aplicatia.
                 var script =
                     "// Brivetro pentru Tekla Structures: porneste aplicatia Brivetro (chatul si bulina). Pus de aplicatia Brivetro.\r\n"
@@ -40,7 +40,7 @@ namespace BriveTro.Tekla
                     + "    {\r\n"
                     + "        public static void Run(Tekla.Technology.Akit.IScript akit)\r\n"
                     + "        {\r\n"
-                    + "            System.Diagnostics.Process.Start(@\"" + dll.Replace("\"", "\"\"") + "\");\r\n"
+                    + "            System.Diagnostics.Process.Start(@\"" + exe.Replace("\"", "\"\"") + "\");\r\n"
                     + "        }\r\n"
                     + "    }\r\n"
                     + "}\r\n";

@@ -449,7 +449,7 @@ namespace BriveTro.Tekla
         static string Rezumat(List<TM.ModelObject> piese)
         {
             var parti = piese.OfType<TM.Part>().ToList();
-            var ref3 = piese.OfType<TM.ReferenceModel>().ToList();
+            var referinte = piese.OfType<TM.ReferenceModel>().ToList();
             var bucati = new List<string>();
             if (parti.Count > 0)
             {
@@ -458,9 +458,9 @@ namespace BriveTro.Tekla
                 var profile = string.Join(", ", parti.Select(x => x.Profile?.ProfileString ?? "").Distinct().Take(4));
                 bucati.Add(parti.Count + (parti.Count == 1 ? " piesă" : " piese") + " (" + tipuri + (profile.Length > 0 ? "; " + profile : "") + ")");
             }
-            if (ref3.Count > 0)
-                bucati.Add(ref3.Count + (ref3.Count == 1 ? " model de referință (" : " modele de referință (") + string.Join(", ", ref3.Select(r => Path.GetFileName(r.Filename ?? "")).Take(4)) + ")");
-            var alt = piese.Count - parti.Count - ref3.Count;
+            if (referinte.Count > 0)
+                bucati.Add(referinte.Count + (referinte.Count == 1 ? " model de referință (" : " modele de referință (") + string.Join(", ", referinte.Select(r => Path.GetFileName(r.Filename ?? "")).Take(4)) + ")");
+            var alt = piese.Count - parti.Count - referinte.Count;
             if (alt > 0) bucati.Add(alt + " alte obiecte");
             return string.Join(" și ", bucati);
         }

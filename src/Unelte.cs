@@ -161,7 +161,7 @@ namespace BriveTro.Tekla
 				b.Cheie("coliziuni").Obiect().Intreg("gasite", total).Bool("terminat", terminat);
 				b.Cheie("pe_tip").Obiect();
 				foreach (var kv in _peTip) b.Intreg(kv.Key, kv.Value);
-				b.GataObiect().Intreg("cu_suprapunere_peste_1mm", _pestetUnMm);
+				b.GataObiect().Intreg("cu_suprapunere_peste_1mm", _pesteUnMm);
 				b.Cheie("lista").Lista();
 				foreach (var c in lista)
 					b.Obiect().Text("tip", c.Tip).Numar("suprapunere_mm", c.Suprapunere, 1).Text("guid1", c.G1).Text("guid2", c.G2).Text("piesa1", c.D1).Text("piesa2", c.D2).GataObiect();
@@ -271,22 +271,22 @@ namespace BriveTro.Tekla
 			// These statics cover every stored clash, not just the max listed. Verifica reads them
 			// right after calling Coliziuni, so they always describe the most recent run.
 			_peTip = peste.GroupBy(x => x.Tip).ToDictionary(g => g.Key, g => g.Count());
-			_pestetUnMm = peste.Count(x => x.Suprapunere > 1.0);
+			_pesteUnMm = peste.Count(x => x.Suprapunere > 1.0);
 			return (total, terminat, lista);
 		}
 
-		private static int _pestetUnMm;
+		private static int _pesteUnMm;
 
 		private sealed class Coliziune { public string Tip; public string G1, G2, D1, D2; public double Suprapunere; }
 
 		private static string Descrie(ModelObject o)
 		{
-			if (!(o is TS.Model.Part pIesa)) return o?.GetType().Name ?? "";
+			if (!(o is TS.Model.Part piesa)) return o?.GetType().Name ?? "";
 			// Select loads the part's current data from the model before its profile and PART_POS
 			// are read.
-			try { pIesa.Select(); } catch { }
-			string pos = ""; try { pIesa.GetReportProperty("PART_POS", ref pos); } catch { }
-			return Piese.TipRo(pIesa) + " " + pIesa.Profile?.ProfileString + (pos.Length > 0 ? " (" + pos + ")" : "");
+			try { piesa.Select(); } catch { }
+			string pos = ""; try { piesa.GetReportProperty("PART_POS", ref pos); } catch { }
+			return Piese.TipRo(piesa) + " " + piesa.Profile?.ProfileString + (pos.Length > 0 ? " (" + pos + ")" : "");
 		}
 
 		// -------------------------------------------------------- rapoarte live
@@ -407,13 +407,13 @@ namespace BriveTro.Tekla
 				throw new TimeoutException("Tekla n-a terminat exportul IFC in " + timpS + " s; incearca doar selectia (doar_selectia=true)");
 			bool ok = fir.Result;
 			// fisierul poate iesi ca .ifc sau ca .ifczip
-			string ziczac = new[] { cale, Path.ChangeExtension(cale, ".ifczip") }.FirstOrDefault(File.Exists);
-			if (!ok || ziczac == null || new FileInfo(ziczac).Length == 0)
+			string iesit = new[] { cale, Path.ChangeExtension(cale, ".ifczip") }.FirstOrDefault(File.Exists);
+			if (!ok || iesit == null || new FileInfo(iesit).Length == 0)
 				throw new InvalidOperationException("Tekla n-a facut exportul IFC");
 			// 52428800 bytes is 50 × 1024 × 1024.
-			if (new FileInfo(ziczac).Length > 52428800)
+			if (new FileInfo(iesit).Length > 52428800)
 				throw new InvalidOperationException("IFC-ul are peste 50 MB; exporta doar selectia (doar_selectia=true)");
-			cale = ziczac;
+			cale = iesit;
 			return Fisier(cale, Path.GetFileName(cale));
 		}
 
