@@ -23,9 +23,9 @@ namespace BriveTro.Tekla
             public string TargetName, Comment;
             public System.Runtime.InteropServices.ComTypes.FILETIME LastWritten;
             public int CredentialBlobSize;
-            public System.IntPtr CredentialBlob;
+            public IntPtr CredentialBlob;
             public int Persist, AttributeCount;
-            public System.IntPtr Attributes;
+            public IntPtr Attributes;
             public string TargetAlias, UserName;
         }
 
@@ -33,13 +33,13 @@ namespace BriveTro.Tekla
         const int CRED_PERSIST_LOCAL_MACHINE = 2;
 
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool CredRead(string target, int type, int flags, out System.IntPtr credential);
+        static extern bool CredRead(string target, int type, int flags, out IntPtr credential);
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool CredWrite(ref CREDENTIAL credential, int flags);
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool CredDelete(string target, int type, int flags);
         [DllImport("advapi32.dll")]
-        static extern void CredFree(System.IntPtr buffer);
+        static extern void CredFree(IntPtr buffer);
 
         public static string Citeste()
         {
@@ -52,14 +52,14 @@ namespace BriveTro.Tekla
                 if (!string.IsNullOrWhiteSpace(proba)) return proba.Trim();
             }
             // A missing credential or a failed read gives an empty string, never an exception.
-            if (!CredRead(Tinta, CRED_TYPE_GENERIC, 0, out var ptr) || ptr == System.IntPtr.Zero)
+            if (!CredRead(Tinta, CRED_TYPE_GENERIC, 0, out var ptr) || ptr == IntPtr.Zero)
                 return "";
             try
             {
                 // The finally runs CredFree after every successful CredRead, including the early
                 // empty return below.
                 var c = (CREDENTIAL)Marshal.PtrToStructure(ptr, typeof(CREDENTIAL));
-                if (c.CredentialBlob == System.IntPtr.Zero || c.CredentialBlobSize <= 0) return "";
+                if (c.CredentialBlob == IntPtr.Zero || c.CredentialBlobSize <= 0) return "";
                 var byteArray = new byte[c.CredentialBlobSize];
                 Marshal.Copy(c.CredentialBlob, byteArray, 0, byteArray.Length);
                 // The blob is decoded as UTF-8 to match how Scrie encodes it.

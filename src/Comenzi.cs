@@ -89,7 +89,7 @@ namespace BriveTro.Tekla
             JsonCititor.Intreg(p, k);
 
         public static string Text(Dictionary<string, object> p, string k) =>
-            (JsonCititor.Text(p, k)).Trim();
+            JsonCititor.Text(p, k).Trim();
 
         public static void Punct(JsonScriitor w, string k, Point x)
         {

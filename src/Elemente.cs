@@ -54,7 +54,7 @@ namespace BriveTro.Tekla
             // A failed Select is ignored so that the geometry and the box are still written.
             try { o.Select(); } catch { }
             // Other part types get only the bounding box.
-            switch (o as TM.Part)
+            switch (o)
             {
                 case TM.Beam b:
                     Comenzi.Punct(w, "start_m", b.StartPoint);

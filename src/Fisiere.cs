@@ -78,17 +78,15 @@ namespace BriveTro.Tekla
             var referinte = modele.Cheie("referinte_langa_model").Lista();
             if (deschis.Length > 0 && Directory.Exists(deschis))
             {
-                var gasite2 = 0;
                 // Searches all subfolders, skips DataStorage, compares extensions in lowercase and
                 // stops at 100.
                 foreach (var f in Directory.EnumerateFiles(deschis, "*.*", SearchOption.AllDirectories)
                     .Where(f => Referinte.Contains(Path.GetExtension(f).ToLowerInvariant()) && f.IndexOf(@"\DataStorage\", StringComparison.OrdinalIgnoreCase) < 0).Take(100))
                 {
                     referinte.Obiect().Text("fisier", f).Text("nume", Path.GetFileName(f)).Intreg("octeti", new FileInfo(f).Length).GataObiect();
-                    gasite2++;
                 }
             }
-            return $"{referinte.GataLista().Text("nota", "Un model de referință se pune cu archa_tekla_modifica, operația `model_referinta` cu `fisier`.").GataObiect()}";
+            return referinte.GataLista().Text("nota", "Un model de referință se pune cu archa_tekla_modifica, operația `model_referinta` cu `fisier`.").GataObiect().ToString();
         }
 
         static readonly string[] Referinte = { ".ifc", ".ifczip", ".dwg", ".dxf", ".dgn", ".skp" };
@@ -105,7 +103,7 @@ namespace BriveTro.Tekla
             var deschis = (m.GetInfo()?.ModelPath ?? "").TrimEnd('\\');
             // The model that is already open is not reopened.
             if (string.Equals(dosar, deschis, StringComparison.OrdinalIgnoreCase))
-                return $"{new JsonScriitor().Obiect().Bool("deschis", true).Text("model", Path.GetFileName(dosar)).Text("nota", "era deja deschis").GataObiect()}";
+                return new JsonScriitor().Obiect().Bool("deschis", true).Text("model", Path.GetFileName(dosar)).Text("nota", "era deja deschis").GataObiect().ToString();
 
             var h = new ModelHandler();
             if (!h.IsModelSaved()) // omul are modificari care pot sa nu fie de pierdut: nu inchidem noi
@@ -113,16 +111,16 @@ namespace BriveTro.Tekla
                 // Without salveaza=true, nothing is saved or closed. The caller only gets
                 // nesalvat.
                 if (!Comenzi.Bool(p, "salveaza", false))
-                    return $"{new JsonScriitor().Obiect().Bool("deschis", false).Bool("nesalvat", true)
+                    return new JsonScriitor().Obiect().Bool("deschis", false).Bool("nesalvat", true)
                         .Text("model_deschis", Path.GetFileName(deschis))
-                        .Text("nota", "Modelul deschis acum are schimbări nesalvate. Întreabă omul dacă îl salvezi; doar după „da” cheamă din nou cu salveaza=true.").GataObiect()}";
+                        .Text("nota", "Modelul deschis acum are schimbări nesalvate. Întreabă omul dacă îl salvezi; doar după „da” cheamă din nou cu salveaza=true.").GataObiect().ToString();
                 // A failed save throws, so the other model is never opened over unsaved changes.
                 if (!h.Save("Brivetro: salvat inainte de deschiderea altui model", Environment.UserName))
                     throw new InvalidOperationException("Tekla n-a salvat modelul deschis; nu deschid altul");
             }
             var ok = h.Open(dosar, false);
             var nota = ok ? "Tekla a deschis modelul." : "Tekla n-a deschis modelul (un dialog deschis in Tekla? model folosit de altcineva?).";
-            return $"{new JsonScriitor().Obiect().Bool("deschis", ok).Text("model", Path.GetFileName(dosar)).Text("nota", nota).GataObiect()}";
+            return new JsonScriitor().Obiect().Bool("deschis", ok).Text("model", Path.GetFileName(dosar)).Text("nota", nota).GataObiect().ToString();
         }
     }
 }

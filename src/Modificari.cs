@@ -513,7 +513,7 @@ namespace BriveTro.Tekla
             if (!d.TryGetValue(k, out var o) || !(o is List<object> liste))
                 throw new ArgumentException("`" + k + "` = [[x, y, z], ...] in metri");
             // Each point is checked through PunctNecesar, so its errors name the key `p`.
-            return liste.Select((x, i) => PunctNecesar(new Dictionary<string, object> { { "p", x } }, "p")).ToList();
+            return liste.Select(x => PunctNecesar(new Dictionary<string, object> { { "p", x } }, "p")).ToList();
         }
         static TG.Vector Vector3(Dictionary<string, object> d)
         {
@@ -608,9 +608,7 @@ namespace BriveTro.Tekla
                 }
                 case "grinda": case "stalp":
                 {
-                    var locuri = o.Locuri[0];
-                    var start = locuri.Item1;
-                    var sfarsit = locuri.Item2;
+                    var (start, sfarsit) = o.Locuri[0];
                     var b = new TM.Beam(o.Tip == "stalp" ? TM.Beam.BeamTypeEnum.COLUMN : TM.Beam.BeamTypeEnum.BEAM)
                     {
                         StartPoint = start,

@@ -222,7 +222,7 @@ namespace BriveTro.Tekla
 			int total = 0;
 			var gata = new System.Threading.ManualResetEventSlim(false);
 			var evenim = new TS.Model.Events();
-			evenim.ClashDetected += new TS.Model.Events.ClashDetectedDelegate(d =>
+			evenim.ClashDetected += d =>
 			{
 				lock (brute)
 				{
@@ -230,9 +230,8 @@ namespace BriveTro.Tekla
 					if (brute.Count < 20000)
 						brute.Add((d.Type.ToString(), d.Overlap, d.Object1, d.Object2));
 				}
-				return;
-			});
-			evenim.ClashCheckDone += new TS.Model.Events.ClashCheckDoneDelegate(n => { gata.Set(); return; });
+			};
+			evenim.ClashCheckDone += n => gata.Set();
 			// The handlers must be registered before RunClashCheck, or early events would be
 			// missed.
 			evenim.Register();
@@ -390,15 +389,14 @@ namespace BriveTro.Tekla
 			// exportul cu parametrii impliciti
 			var flags = new Operation.IFCExportFlags();
 			// Exportul ruleaza in alt fir si il asteptam cu limita: pe modele mari poate dura foarte mult.
-			bool selectia = doarSelectia;
 			string varianta = Comenzi.Text(p, "_varianta");
 			// With _varianta "simpla" the overloads without a version are used, so versiune has no
 			// effect.
 			var fir = System.Threading.Tasks.Task.Run(() => varianta != "simpla"
-				? (selectia
+				? (doarSelectia
 					? Operation.CreateIFC4ExportFromSelected(cale, Operation.IFCExportViewTypeEnum.REFERENCE_VIEW, versiuneEnum, new List<string>(), new List<string>(), Operation.ExportBasePoint.MODEL_ORIGIN, "ByName", "ByObjectClass", flags, "")
 					: Operation.CreateIFC4ExportFromAll(cale, Operation.IFCExportViewTypeEnum.REFERENCE_VIEW, versiuneEnum, new List<string>(), new List<string>(), Operation.ExportBasePoint.MODEL_ORIGIN, "ByName", "ByObjectClass", flags, ""))
-				: (selectia
+				: (doarSelectia
 					? Operation.CreateIFC4ExportFromSelected(cale, Operation.IFCExportViewTypeEnum.REFERENCE_VIEW, new List<string>(), Operation.ExportBasePoint.MODEL_ORIGIN, "ByName", "ByObjectClass", flags, "")
 					: Operation.CreateIFC4ExportFromAll(cale, Operation.IFCExportViewTypeEnum.REFERENCE_VIEW, new List<string>(), Operation.ExportBasePoint.MODEL_ORIGIN, "ByName", "ByObjectClass", flags, "")));
 			int timpS = Comenzi.Intreg(p, "timp_s", 240, 10, 270);
@@ -413,8 +411,7 @@ namespace BriveTro.Tekla
 			// 52428800 bytes is 50 × 1024 × 1024.
 			if (new FileInfo(iesit).Length > 52428800)
 				throw new InvalidOperationException("IFC-ul are peste 50 MB; exporta doar selectia (doar_selectia=true)");
-			cale = iesit;
-			return Fisier(cale, Path.GetFileName(cale));
+			return Fisier(iesit, Path.GetFileName(iesit));
 		}
 
 		// -------------------------------------------------------- biblioteca
