@@ -60,7 +60,7 @@ namespace BriveTro.Tekla
                 var salut = JsonCititor.Obiect(corp);
                 if (!salut.TryGetValue("actualizare", out var ao) || !(ao is Dictionary<string, object> act)) return;
                 string versiune = JsonCititor.Text(act, "versiune");
-                if (versiune.Length == 0 || !MaiNoua(versiune, "0.4.0")) return;
+                if (versiune.Length == 0 || !MaiNoua(versiune, Legatura.Versiune)) return;
                 // Lowercased because Sha256 writes lowercase hex and the comparison is ordinal.
                 string sha = JsonCititor.Text(act, "sha256").ToLowerInvariant();
                 string semnatura = JsonCititor.Text(act, "semnatura");
@@ -68,7 +68,7 @@ namespace BriveTro.Tekla
                 // version ask only once; after a successful install, nothing more is offered in
                 // this process.
                 lock (Lacat) { if (_instalata || _intrebatPentru == versiune) return; _intrebatPentru = versiune; }
-                Jurnal.Scrie("actualizare: serverul ofera " + versiune + " (am 0.4.0)");
+                Jurnal.Scrie("actualizare: serverul ofera " + versiune + " (am " + Legatura.Versiune + ")");
                 // The question must run on the UI thread. With no Application, nothing is asked,
                 // but the version stays marked as asked.
                 Application.Current?.Dispatcher.BeginInvoke(new Action(() => Intreaba(versiune, sha, semnatura)));
@@ -114,7 +114,7 @@ namespace BriveTro.Tekla
         private static void Intreaba(string versiune, string sha, string semnatura)
         {
             var r = MessageBox.Show(Application.Current?.MainWindow,
-                "Există o versiune nouă a aplicației Brivetro pentru Tekla: " + versiune + " (ai 0.4.0).\n\n"
+                "Există o versiune nouă a aplicației Brivetro pentru Tekla: " + versiune + " (ai " + Legatura.Versiune + ").\n\n"
                 + "O descarc și o instalez acum? Fișierul e verificat (semnătura Brivetro) înainte de instalare; "
                 + "modelul din Tekla nu se atinge.",
                 "Brivetro — actualizare", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);

@@ -12,7 +12,7 @@ namespace BriveTro.Tekla
             bool legat = m.GetConnectionStatus();
             var info = legat ? m.GetInfo() : null;
             return new JsonScriitor().Obiect()
-                .Text("program", "BriveTro.Tekla").Text("versiune", "0.4.0")
+                .Text("program", "BriveTro.Tekla").Text("versiune", Legatura.Versiune)
                 .Bool("tekla_conectat", legat).Text("versiune_tekla", legat ? TeklaConexiune.Versiune() : "")
                 .Text("stare_tekla", TeklaConexiune.Stare)
                 .Text("model", (info?.ModelName ?? "").Replace(".db1", "")).Text("dosar_model", info?.ModelPath ?? "")

@@ -38,7 +38,7 @@ namespace BriveTro.Tekla
             try
             {
                 if (Legatura.Sesiune.Length == 0) return;
-                var corp = new JsonScriitor().Obiect().Text("loc", loc).Text("versiune", "0.4.0")
+                var corp = new JsonScriitor().Obiect().Text("loc", loc).Text("versiune", Legatura.Versiune)
                     .Text("text", ex.ToString()).GataObiect().ToString();
                 Task.Run(() =>
                 {

@@ -21,7 +21,7 @@ namespace BriveTro.Tekla
             public string Corp = "";
         }
 
-        const string Versiune = "0.4.0";
+        internal const string Versiune = "0.4.0";
         static readonly HttpClient Http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         static readonly object Lacat = new object();
         static Thread? _fir;

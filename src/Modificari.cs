@@ -340,7 +340,7 @@ namespace BriveTro.Tekla
                 {
                     var contur = Puncte(d, "contur_m");
                     if (contur.Count < 3) throw new ArgumentException("`contur_m` are nevoie de cel putin 3 puncte");
-                    if (contur.Count > MaxOperatii) throw new ArgumentException("cel mult 200 de puncte in contur");
+                    if (contur.Count > 200) throw new ArgumentException("cel mult 200 de puncte in contur");
                     var profil = Necesar(d, "profil");
                     var material = Necesar(d, "material");
                     o.Descriere = "placă nouă " + profil + " " + material + ", contur de " + contur.Count

@@ -98,7 +98,7 @@ namespace BriveTro.Tekla
 
         private static (string text, string titlu, HashSet<string> tipuri, int max, int minute) Citeste(Dictionary<string, object> p)
         {
-            var titlu = Taie(JsonCititor.Text(p, "titlu"), MinuteLimita);
+            var titlu = Taie(JsonCititor.Text(p, "titlu"), 120);
             var cererea = Taie(JsonCititor.Text(p, "cererea_omului"), 300);   // cuvintele lui, nu fraza AI-ului
             if (titlu.Length == 0) throw new ArgumentException("planul are nevoie de `titlu`");
             if (cererea.Length == 0)
@@ -106,7 +106,7 @@ namespace BriveTro.Tekla
 
             // Non-string and blank steps are dropped.
             var pasi = (p.TryGetValue("pasi", out var d) && d is List<object> lp ? lp.OfType<string>() : Enumerable.Empty<string>())
-                .Where(x => x.Trim().Length > 0).Select(x => Taie(x, MaxLimita)).ToList();
+                .Where(x => x.Trim().Length > 0).Select(x => Taie(x, 200)).ToList();
             if (pasi.Count == 0)
                 throw new ArgumentException("planul are nevoie de `pasi`: ce vei face, pe rind, in cuvinte pentru om");
 
