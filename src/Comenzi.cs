@@ -63,7 +63,7 @@ namespace BriveTro.Tekla
                     foreach (var n in Piese.ListaText(p, "nume") ?? new List<string>())
                     {
                         string v = "";
-                        bool ok = global::Tekla.Structures.TeklaStructuresSettings.GetAdvancedOption(n, ref v);
+                        bool ok = TeklaStructuresSettings.GetAdvancedOption(n, ref v);
                         j.Text(n, (ok ? "" : "(false) ") + v);
                     }
                     return j.GataObiect().ToString();

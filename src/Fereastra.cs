@@ -28,7 +28,7 @@ namespace BriveTro.Tekla
             // Set before Close, because the Closing handler reads this flag and would otherwise
             // cancel and hide.
             _inchideDeTot = true;
-            System.Windows.Application.Current?.MainWindow?.Close();
+            Application.Current?.MainWindow?.Close();
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace BriveTro.Tekla
 
         readonly TextBlock _stareTekla = new TextBlock { Margin = new Thickness(0, 0, 0, 2), TextWrapping = TextWrapping.Wrap };
         readonly TextBlock _stareArcha = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        readonly Grid _chat = new Grid { Background = System.Windows.Media.Brushes.White };
+        readonly Grid _chat = new Grid { Background = Brushes.White };
 
         public Fereastra()
         {
@@ -71,7 +71,7 @@ namespace BriveTro.Tekla
             // Places the window's right edge 10 px inside the work area's right edge.
             Left = SystemParameters.WorkArea.Right - Width - 10;
             Top = SystemParameters.WorkArea.Top + 20;
-            Background = System.Windows.Media.Brushes.White;
+            Background = Brushes.White;
 
             var dock = new DockPanel();
 
@@ -94,7 +94,7 @@ namespace BriveTro.Tekla
             bulina.Click += (o, e) => Bulina.Comuta();
             var opresteplanul = new Button { Content = "Oprește planul", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(6, 0, 0, 0),
                                              ToolTip = "Oprește planul aprobat: AI-ul te întreabă din nou înainte de orice schimbare" };
-            opresteplanul.Click += (o, e) => System.Windows.MessageBox.Show(this,
+            opresteplanul.Click += (o, e) => MessageBox.Show(this,
                 Plan.Opreste() ? "Planul aprobat s-a oprit: de acum AI-ul te întreabă din nou." : "Nu era niciun plan activ.", Titlu);
             butoane.Children.Add(conecteaza);
             butoane.Children.Add(deasupra);
@@ -164,7 +164,7 @@ namespace BriveTro.Tekla
             var cheie = new PasswordBox();
             continut.Children.Add(cheie);
             var ok = new Button { Content = "Conectează", IsDefault = true, Margin = new Thickness(0, 10, 0, 0),
-                                  HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Padding = new Thickness(12, 3, 12, 3) };
+                                  HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(12, 3, 12, 3) };
             ok.Click += (o, e) => { fereastra.DialogResult = true; };
             continut.Children.Add(ok);
             fereastra.Content = continut;
@@ -178,12 +178,12 @@ namespace BriveTro.Tekla
             // Fewer than 10 characters is treated as a partial paste and nothing is stored.
             if (valoare.Length < 10)
             {
-                System.Windows.MessageBox.Show(this, "Cheia nu pare întreagă. Copiaz-o din nou din portal.example.", Titlu);
+                MessageBox.Show(this, "Cheia nu pare întreagă. Copiaz-o din nou din portal.example.", Titlu);
                 return;
             }
             if (!Cheie.Scrie(valoare))
             {
-                System.Windows.MessageBox.Show(this, "Windows n-a salvat cheia (Credential Manager).", Titlu);
+                MessageBox.Show(this, "Windows n-a salvat cheia (Credential Manager).", Titlu);
                 return;
             }
             // The connection is stopped and started on a worker thread so the UI thread does not

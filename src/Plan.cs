@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Tekla.Structures.Model;
 
 namespace BriveTro.Tekla
 {
@@ -47,7 +48,7 @@ namespace BriveTro.Tekla
         /// A trailing backslash and letter case are ignored, so the same model path compares equal.
         /// Missing info gives "".
         /// </summary>
-        private static string CaleModel(global::Tekla.Structures.Model.Model m) =>
+        private static string CaleModel(Model m) =>
             (m.GetInfo()?.ModelPath ?? "").TrimEnd('\\').ToLowerInvariant();
 
         /// <summary>
@@ -55,7 +56,7 @@ namespace BriveTro.Tekla
         /// spune omului ce-ar face si da un COD; `acord: "chat"` cu codul din replica lui
         /// „da" deschide planul.
         /// </summary>
-        public static string Propune(global::Tekla.Structures.Model.Model m, Dictionary<string, object> p)
+        public static string Propune(Model m, Dictionary<string, object> p)
         {
             var id = JsonCititor.Text(p, "propunere");
             if (!string.IsNullOrEmpty(id))
@@ -144,7 +145,7 @@ namespace BriveTro.Tekla
         }
 
         /// <summary>A intrat `da`: planul se deschide. Omul a vazut exact textul acesta, in chat.</summary>
-        private static string Porneste(global::Tekla.Structures.Model.Model m, Dictionary<string, object> p)
+        private static string Porneste(Model m, Dictionary<string, object> p)
         {
             var (text, titlu, tipuri, max, minute) = Citeste(p);
 
@@ -173,7 +174,7 @@ namespace BriveTro.Tekla
         /// Un pas din plan: e sau nu in ce a aprobat omul? `tipuri` sunt tipurile
         /// operatiilor pasului, cate unul pe operatie.
         /// </summary>
-        internal static bool Acopera(global::Tekla.Structures.Model.Model m, string id, System.Collections.Generic.IList<string> tipuri, out string motiv)
+        internal static bool Acopera(Model m, string id, IList<string> tipuri, out string motiv)
         {
             motiv = null;
             // Expiry is checked first, so the expired plan is logged once and cleared here.
