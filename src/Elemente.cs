@@ -139,10 +139,10 @@ namespace BriveTro.Tekla
                     // Only 200 parts are written, but nr_piese holds the full count.
                     foreach (var pp in lstPiese.Take(200))
                     {
-                        string pe = "";
-                        // If PART_POS cannot be read, pe stays empty.
-                        pp.GetReportProperty("PART_POS", ref pe);
-                        scr.Obiect().Text("pozitie", pe).Text("tip", Piese.TipRo(pp))
+                        string pozPiesa = "";
+                        // If PART_POS cannot be read, pozPiesa stays empty.
+                        pp.GetReportProperty("PART_POS", ref pozPiesa);
+                        scr.Obiect().Text("pozitie", pozPiesa).Text("tip", Piese.TipRo(pp))
                             .Text("profil", pp.Profile?.ProfileString ?? "").Text("material", pp.Material?.MaterialString ?? "")
                             .Bool("principala", (object)pp == (object)principala).GataObiect();
                     }
